@@ -1,5 +1,4 @@
 using BepInEx;
-using BepInEx.Configuration;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
