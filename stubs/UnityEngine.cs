@@ -93,7 +93,10 @@ namespace UnityEngine
             object clone = Activator.CreateInstance(value.GetType(), true);
             foreach (FieldInfo field in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                field.SetValue(clone, CopyValue(field.GetValue(value)));
+                if (!field.IsNotSerialized)
+                {
+                    field.SetValue(clone, CopyValue(field.GetValue(value)));
+                }
             }
             return clone;
         }
@@ -445,12 +448,10 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot };
+            return new Sprite { texture = texture };
         }
     }
 
