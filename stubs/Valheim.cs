@@ -34,17 +34,8 @@ public class Game : MonoBehaviour
         main.AddComponent<ZNet>();
         main.AddComponent<ZNetScene>();
         main.AddComponent<ObjectDB>();
-        ZoneSystem zoneSystem = main.AddComponent<ZoneSystem>();
-        foreach (var trader in traders)
-        {
-            var zone = new Vector2i((int)Math.Round(trader.position.x / 64f), (int)Math.Round(trader.position.z / 64f));
-            zoneSystem.m_locationInstances[zone] = new ZoneSystem.LocationInstance
-            {
-                m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Vendor_BlackForest" },
-                m_position = trader.position,
-                m_placed = trader.placed
-            };
-        }
+        main.AddComponent<ZoneSystem>();
+        SetTraders(traders);
         main.AddComponent<Game>().Start();
 
         Player player = new GameObject("Player").AddComponent<Player>();
@@ -60,6 +51,22 @@ public class Game : MonoBehaviour
         player.Load();
         player.OnSpawned();
         return player;
+    }
+
+    // Локации торговцев в мире (в игре их расставляет генератор мира), по одной на зону 64 м
+    public static void SetTraders(IEnumerable<(Vector3 position, bool placed)> traders)
+    {
+        ZoneSystem.instance.m_locationInstances.Clear();
+        foreach (var trader in traders)
+        {
+            var zone = new Vector2i((int)Math.Round(trader.position.x / 64f), (int)Math.Round(trader.position.z / 64f));
+            ZoneSystem.instance.m_locationInstances[zone] = new ZoneSystem.LocationInstance
+            {
+                m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Vendor_BlackForest" },
+                m_position = trader.position,
+                m_placed = trader.placed
+            };
+        }
     }
 }
 

@@ -38,16 +38,7 @@ namespace TraderCompass.Tests
         public static void Restart(int cores, params (Vector3 position, bool placed)[] traders)
         {
             Time.time += 1000f;
-            ZoneSystem.instance.m_locationInstances.Clear();
-            for (int i = 0; i < traders.Length; i++)
-            {
-                ZoneSystem.instance.m_locationInstances[new Vector2i(i, 0)] = new ZoneSystem.LocationInstance
-                {
-                    m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Vendor_BlackForest" },
-                    m_position = traders[i].position,
-                    m_placed = traders[i].placed
-                };
-            }
+            Game.SetTraders(traders);
             Capture(Game.instance.Start);
             Player.GetInventory().GetAllItems().RemoveAll(item => item.m_dropPrefab.name == "SurtlingCore");
             GiveCores(cores);
