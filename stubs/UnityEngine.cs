@@ -44,14 +44,7 @@ namespace UnityEngine
                     continue;
                 }
                 var clone = (Component)Activator.CreateInstance(component.GetType(), true);
-                for (Type type = component.GetType(); type != typeof(Component); type = type.BaseType)
-                {
-                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public
-                        | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        field.SetValue(clone, CopyValue(field.GetValue(component)));
-                    }
-                }
+                CopyFields(component, clone, typeof(Component));
                 copy.Attach(clone);
             }
             foreach (Transform child in source.transform.children)
@@ -91,14 +84,24 @@ namespace UnityEngine
                 return value;
             }
             object clone = Activator.CreateInstance(value.GetType(), true);
-            foreach (FieldInfo field in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            CopyFields(value, clone, typeof(object));
+            return clone;
+        }
+
+        // Поля, объявленные ниже типа top; [NonSerialized] Unity не копирует
+        private static void CopyFields(object source, object target, Type top)
+        {
+            for (Type type = source.GetType(); type != top; type = type.BaseType)
             {
-                if (!field.IsNotSerialized)
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public
+                    | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    field.SetValue(clone, CopyValue(field.GetValue(value)));
+                    if (!field.IsNotSerialized)
+                    {
+                        field.SetValue(target, CopyValue(field.GetValue(source)));
+                    }
                 }
             }
-            return clone;
         }
     }
 
