@@ -101,7 +101,7 @@ namespace TraderCompass
             try
             {
                 // Бандл из embedded-ресурсов DLL
-                var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("compass_bundle");
+                using var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("compass_bundle");
                 if (stream == null)
                 {
                     TraderCompassPlugin.Log.LogWarning("compass_bundle не найден в ресурсах — ванильный вид");
