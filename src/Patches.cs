@@ -244,9 +244,9 @@ namespace TraderCompass
 
         private static bool Prefix(Humanoid __instance, ItemDrop.ItemData item)
         {
-            // Matches the display name from TraderCompassPlugin.ItemName; a localized or renamed
-            // name would let the item through without the patch.
-            if (item == null || item.m_shared == null || item.m_shared.m_name != "Компас")
+            // Matches the display name TraderCompassPlugin.ItemName; a localized name would let
+            // the item through without the patch.
+            if (item == null || item.m_shared == null || item.m_shared.m_name != TraderCompassPlugin.ItemName)
             {
                 return true;
             }
@@ -782,7 +782,7 @@ namespace TraderCompass
                 }
                 TraderCompassPlugin.Log.LogInfo("Меню крафта: компас в доступных: " + inAvailable
                     + " из " + available.Count + ", предмет в БД: " + reachable
-                    + ", рецепт изучен: " + player.IsRecipeKnown("Компас"));
+                    + ", рецепт изучен: " + player.IsRecipeKnown(TraderCompassPlugin.ItemName));
             }
             catch (System.Exception ex)
             {

@@ -24,8 +24,8 @@ namespace TraderCompass
 
         public const string ItemPrefabName = "Compass_Trader";
         /// <summary>
-        /// The use patch matches the item by this display name, not by prefab name, so changing it
-        /// here without the literal "Компас" there stops the compass from working.
+        /// The use patch and the console command match the item by this display name, not by
+        /// prefab name.
         /// </summary>
         public const string ItemName = "Компас";
 
