@@ -136,12 +136,12 @@ namespace TraderCompass
             }
             ZRoutedRpc.instance.Register(
                 "TraderCompass_RequestPos",
-                new System.Action<long>(TraderCompassRPC.OnPosRequested));
+                TraderCompassRPC.OnPosRequested);
             // The parameter types must match the InvokeRoutedRPC calls with Vector3, bool, bool in
             // the same order.
             ZRoutedRpc.instance.Register<Vector3, bool, bool>(
                 "TraderCompass_Pos",
-                new System.Action<long, Vector3, bool, bool>(TraderCompassRPC.OnPosReceived));
+                TraderCompassRPC.OnPosReceived);
             TraderCompassPlugin.Log.LogInfo("RPC зарегистрированы (запрос позиции и ответ)");
         }
 
@@ -759,7 +759,7 @@ namespace TraderCompass
             try
             {
                 // Есть ли компас среди доступных рецептов
-                var available = new System.Collections.Generic.List<Recipe>();
+                var available = new List<Recipe>();
                 player.GetAvailableRecipes(ref available);
                 bool inAvailable = false;
                 foreach (Recipe r in available)

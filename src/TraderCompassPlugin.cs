@@ -77,7 +77,7 @@ namespace TraderCompass
             {
                 // A failure here leaves the game running without the item; the Game.Start patch
                 // then logs that the compass was not found and skips loot and recipe.
-                UnityEngine.Debug.LogError("[" + PluginName + "] Ошибка создания предмета: " + ex);
+                Debug.LogError("[" + PluginName + "] Ошибка создания предмета: " + ex);
             }
         }
     }
@@ -109,7 +109,7 @@ namespace TraderCompass
                 }
 
                 // Перегон в байты
-                byte[] data = new byte[stream.Length];
+                byte[] data;
                 using (var ms = new System.IO.MemoryStream())
                 {
                     stream.CopyTo(ms);
