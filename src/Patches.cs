@@ -771,17 +771,17 @@ namespace TraderCompass
                     }
                 }
                 // Есть ли предмет в ObjectDB
-                bool reachable = false;
+                bool inObjectDb = false;
                 foreach (GameObject go in db.m_items)
                 {
                     if (go != null && go.name == TraderCompassPlugin.ItemPrefabName)
                     {
-                        reachable = true;
+                        inObjectDb = true;
                         break;
                     }
                 }
                 TraderCompassPlugin.Log.LogInfo("Меню крафта: компас в доступных: " + inAvailable
-                    + " из " + available.Count + ", предмет в БД: " + reachable
+                    + " из " + available.Count + ", предмет в БД: " + inObjectDb
                     + ", рецепт изучен: " + player.IsRecipeKnown(TraderCompassPlugin.ItemName));
             }
             catch (System.Exception ex)
